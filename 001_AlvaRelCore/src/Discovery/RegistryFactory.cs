@@ -125,7 +125,7 @@ public class RegistryFactory : IUninstallerFactory
                     var isMsiExec = (uninstallString?.Contains("msiexec", StringComparison.OrdinalIgnoreCase) == true) ||
                                     (quietString?.Contains("msiexec", StringComparison.OrdinalIgnoreCase) == true);
 
-                    var uninstallerKind = (isWindowsInstaller || isMsiExec) ? UninstallerType.Msi : UninstallerType.Native;
+                    var uninstallerKind = (isWindowsInstaller || isMsiExec) ? UninstallerType.Msiexec : UninstallerType.Unknown;
 
                     Guid bundleProviderKey = Guid.Empty;
                     // Only subkeys named as a GUID, typically MSI product codes, get a

@@ -99,7 +99,7 @@ namespace AlvaRel.Core.Junk
                         fsr.Selected = false;
                     }
                 }
-                else if (res.Type == JunkType.Registry && SafetyBlacklist.IsDangerousRegistryPath(res.Path))
+                else if ((res.Type == JunkType.RegistryKey || res.Type == JunkType.RegistryValue) && SafetyBlacklist.IsDangerousRegistryPath(res.Path))
                 {
                     if (res is RegistryJunkResult rk)
                     {

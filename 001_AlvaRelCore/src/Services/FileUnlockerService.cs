@@ -89,7 +89,7 @@ public static class FileUnlockerService
     /// Girdiyi çözümler; .lnk uzantılı kısayol verilmişse içindeki TargetPath nesnesini ayrıştırır.
     /// Ayrıca sadece tek bir dosya (.exe, .bat) verilmiş olsa bile ana klasöre yükselerek klasör tarar.
     /// </summary>
-    public static (string ResolvedFolder, string TargetFileIfAny, string ShortcutIfAny) ResolveTarget(string inputPath)
+    public static (string TargetFolder, string PrimaryFile, string OriginalLnk) ResolveTarget(string inputPath)
     {
         if (string.IsNullOrWhiteSpace(inputPath))
         {

@@ -1,0 +1,40 @@
+using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AlvaRel.Tests;
+
+/// <summary>
+/// Points HOME, TMPDIR and the registry stand-in at a fresh temporary folder before any test
+/// runs, so scans and cleanups only ever see the files the tests create.
+/// </summary>
+internal static class Sandbox
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "alvarel-tests-" + Guid.NewGuid().ToString("N"));
+    public static string Home => Path.Combine(Root, "home");
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        Environment.SetEnvironmentVariable("TMPDIR", Dir("tmp"));
+        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_DIR", Dir("registry"));
+        // GetFolderPath answers "" for a folder that does not exist, so the profile folders are
+        // made up front.
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
+    }
+
+    /// <summary>
+    /// Creates (if needed) and returns a folder below the sandbox root.
+    /// </summary>
+    public static string Dir(params string[] parts) => Directory.CreateDirectory(Path.Combine(new[] { Root }.Concat(parts).ToArray())).FullName;
+
+    /// <summary>
+    /// The folder the program treats as %LocalAppData% (~/.local/share here).
+    /// </summary>
+    public static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+}
