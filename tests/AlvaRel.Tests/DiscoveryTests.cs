@@ -40,7 +40,7 @@ public class DiscoveryTests
     }
 
     [Fact]
-    public async Task DiscoverAllAsync_FindsOrphanFoldersAndScoopApps()
+    public async Task DiscoverAllAsync_JoinsRegistryScoopAndOrphanFolders()
     {
         var programs = Path.Combine(Sandbox.LocalAppData, "Programs");
         var orphan = Directory.CreateDirectory(Path.Combine(programs, "Vexlor Paint")).FullName;
@@ -49,6 +49,10 @@ public class DiscoveryTests
         var loose = Directory.CreateDirectory(Path.Combine(programs, "Vexlor Loose")).FullName;
         File.WriteAllText(Path.Combine(loose, "run.exe"), "");
         Directory.CreateDirectory(Path.Combine(Sandbox.Home, "scoop", "apps", "vexlorcli", "current"));
+        var registered = Directory.CreateDirectory(Path.Combine(programs, "Vexlor Sync")).FullName;
+        File.WriteAllText(Path.Combine(registered, "unins000.exe"), "");
+        RegistryTests.Seed(Microsoft.Win32.Registry.CurrentUser, RegistryTests.Uninstall + "VexlorSync",
+            ("DisplayName", "Vexlor Sync"), ("InstallLocation", registered), ("UninstallString", "\"x:\\unins000.exe\""));
 
         var entries = await new DiscoveryPipeline().DiscoverAllAsync(includeStoreApps: false, includeOrphaned: true, includeSteam: false);
 
@@ -58,6 +62,9 @@ public class DiscoveryTests
         Assert.Equal($"\"{Path.Combine(orphan, "unins000.exe")}\"", inno.UninstallString);
         var simple = Assert.Single(entries, e => e.InstallLocation == loose);
         Assert.Equal(UninstallerType.SimpleDelete, simple.UninstallerKind);
+        var sync = Assert.Single(entries, e => e.InstallLocation == registered);
+        Assert.False(sync.IsOrphaned);
+        Assert.Equal(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\VexlorSync", sync.RegistryPath);
         var scoop = Assert.Single(entries, e => e.DisplayName == "vexlorcli (Scoop)");
         Assert.Equal("latest", scoop.DisplayVersion);
         Assert.Equal(UninstallerType.Scoop, scoop.UninstallerKind);

@@ -36,4 +36,39 @@ public class JunkTests
     {
         Assert.Equal(expected, JunkManager.IsWordOrExactMatch(target, token));
     }
+
+    [Fact]
+    public void ScanJunk_ThenCleanJunk_RemovesLeftoversButNeverBadItems()
+    {
+        var install = Sandbox.Dir("apps", "Quabble Forge");
+        var roaming = Directory.CreateDirectory(Path.Combine(Sandbox.Home, ".config", "Quabble Forge")).FullName;
+        var dotFolder = Directory.CreateDirectory(Path.Combine(Sandbox.Home, ".quabble")).FullName;
+        var unrelated = Directory.CreateDirectory(Path.Combine(Sandbox.Home, ".config", "Quabbix Notes")).FullName;
+        RegistryTests.Seed(Microsoft.Win32.Registry.CurrentUser, @"Software\Quabble Forge\Settings", ("Theme", "dark"));
+        var entry = new ApplicationUninstallerEntry { DisplayName = "Quabble Forge", Publisher = "Quabble", InstallLocation = install };
+
+        var junk = new JunkManager().ScanJunk(entry);
+
+        var install_ = Assert.Single(junk, j => j.Path == install);
+        Assert.Equal(ConfidenceLevel.VeryGood, install_.Confidence);
+        Assert.Contains(junk, j => j.Path == roaming && j.Confidence == ConfidenceLevel.VeryGood);
+        Assert.Contains(junk, j => j.Path == dotFolder);
+        Assert.DoesNotContain(junk, j => j.Path == unrelated);
+        Assert.Contains(junk, j => j.Path == @"HKCU\Software\Quabble Forge" && j.Type == JunkType.RegistryKey);
+
+        var bad = Sandbox.Dir("apps", "Quabble Keep");
+        var items = junk.Append(new FileSystemJunkResult { Path = bad, IsDirectory = true, Confidence = ConfidenceLevel.Bad }).ToList();
+        var backups = Path.Combine(Sandbox.Root, "backups");
+
+        int cleaned = JunkManager.CleanJunk(items, backups);
+
+        Assert.True(cleaned >= 4);
+        Assert.False(Directory.Exists(install));
+        Assert.False(Directory.Exists(roaming));
+        Assert.False(Directory.Exists(dotFolder));
+        Assert.True(Directory.Exists(unrelated));
+        Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Quabble Forge"));
+        Assert.True(Directory.Exists(bad));
+        Assert.True(Directory.Exists(backups));
+    }
 }
