@@ -36,5 +36,33 @@ internal static class Sandbox
     /// <summary>
     /// The folder the program treats as %LocalAppData% (~/.local/share here).
     /// </summary>
+    /// <summary>
+    /// Writes an executable shell script; the uninstallers the tests run are such scripts.
+    /// </summary>
+    public static string Script(string path, string body)
+    {
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
+        return path;
+    }
+
+    /// <summary>
+    /// Runs a built program of the solution (e.g. "004_AlvaRelCLI/AlvaRel.CLI") from its own
+    /// output folder with the sandbox environment, and returns its exit code and output.
+    /// </summary>
+    public static (int ExitCode, string Output) Run(string project, string stdin, params string[] args)
+    {
+        var dll = AppContext.BaseDirectory.Replace(Path.Combine("tests", "AlvaRel.Tests"), Path.GetDirectoryName(project)!) + Path.GetFileName(project) + ".dll";
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+        psi.ArgumentList.Add(dll);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        p.StandardInput.Write(stdin);
+        p.StandardInput.Close();
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode, output);
+    }
+
     public static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 }
