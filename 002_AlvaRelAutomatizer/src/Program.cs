@@ -219,7 +219,7 @@ namespace AlvaRel.Automatizer
                     if (stealth && hwnd != IntPtr.Zero)
                     {
                         // Stealth: Pencereyi ekran dışında tut
-                        Native.Win32.SetWindowPos(hwnd, IntPtr.Zero, -32000, -32000, 0, 0, 0x0005);
+                        Core.Native.Win32.SetWindowPos(hwnd, IntPtr.Zero, -32000, -32000, 0, 0, 0x0005);
                     }
 
                     // 1. 'Daha sonra yeniden başlat' radyo butonlarını seç

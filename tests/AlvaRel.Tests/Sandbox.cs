@@ -21,6 +21,7 @@ internal static class Sandbox
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         Environment.SetEnvironmentVariable("TMPDIR", Dir("tmp"));
         Environment.SetEnvironmentVariable("REGISTRY_STANDIN_DIR", Dir("registry"));
+        Environment.SetEnvironmentVariable("FLAUI_STANDIN_DESKTOP", Dir("desktop"));
         // GetFolderPath answers "" for a folder that does not exist, so the profile folders are
         // made up front.
         Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
@@ -52,16 +53,21 @@ internal static class Sandbox
     /// </summary>
     public static (int ExitCode, string Output) Run(string project, string stdin, params string[] args)
     {
-        var dll = AppContext.BaseDirectory.Replace(Path.Combine("tests", "AlvaRel.Tests"), Path.GetDirectoryName(project)!) + Path.GetFileName(project) + ".dll";
-        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
-        psi.ArgumentList.Add(dll);
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = System.Diagnostics.Process.Start(psi)!;
+        using var p = Start(project, args);
         p.StandardInput.Write(stdin);
         p.StandardInput.Close();
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return (p.ExitCode, output);
+    }
+
+    public static System.Diagnostics.Process Start(string project, params string[] args)
+    {
+        var dll = AppContext.BaseDirectory.Replace(Path.Combine("tests", "AlvaRel.Tests"), Path.GetDirectoryName(project)!) + Path.GetFileName(project) + ".dll";
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+        psi.ArgumentList.Add(dll);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        return System.Diagnostics.Process.Start(psi)!;
     }
 
     public static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using Microsoft.Win32;
 using AlvaRel.Core.Models;
 using AlvaRel.Core.Native;
@@ -30,6 +31,10 @@ public class BulkUninstallTask
 
     public int MaxConcurrentQuiet { get; set; } = 1;
 
+    /// <summary>
+    /// When set, every interactive uninstaller is handed to the AlvaRel.Automatizer daemon, which
+    /// clicks through its wizard.
+    /// </summary>
     public bool EnableAutomatizer { get; set; }
 
     public event Action<string>? OnLog;
@@ -145,7 +150,7 @@ public class BulkUninstallTask
             }
             else
             {
-                item.ExitCode = await RunProcessAsync(command, token);
+                item.ExitCode = await RunProcessAsync(command, EnableAutomatizer && !quiet, token);
             }
         }
         catch (OperationCanceledException)
@@ -171,11 +176,12 @@ public class BulkUninstallTask
         OnItemCompleted?.Invoke(item);
     }
 
-    private static async Task<int> RunProcessAsync(string command, CancellationToken token)
+    private async Task<int> RunProcessAsync(string command, bool attachAutomatizer, CancellationToken token)
     {
         var (fileName, arguments) = SplitCommand(command);
         using var process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false })
             ?? throw new InvalidOperationException(fileName);
+        if (attachAutomatizer) AttachAutomatizer(process.Id);
         try
         {
             await process.WaitForExitAsync(token);
@@ -186,6 +192,44 @@ public class BulkUninstallTask
             throw;
         }
         return process.ExitCode;
+    }
+
+    /// <summary>
+    /// Sends ATTACH:&lt;pid&gt; to the daemon's pipe; when no daemon answers, starts
+    /// AlvaRel.Automatizer in daemon mode from the application's folder first.
+    /// </summary>
+    private void AttachAutomatizer(int pid)
+    {
+        if (SendToDaemon($"ATTACH:{pid}", 500)) return;
+        try
+        {
+            // Without an extension Windows appends ".exe"; elsewhere the apphost has none.
+            var daemon = Path.Combine(AppContext.BaseDirectory, "AlvaRel.Automatizer");
+            Process.Start(new ProcessStartInfo(daemon, "/d") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
+        }
+        catch (Exception ex)
+        {
+            OnLog?.Invoke($"Otomasyon servisi başlatılamadı: {ex.Message}");
+            return;
+        }
+        if (!SendToDaemon($"ATTACH:{pid}", 5000))
+            OnLog?.Invoke("Otomasyon servisine ulaşılamadı; kaldırıcı elle yönetilmeli.");
+    }
+
+    private static bool SendToDaemon(string message, int timeoutMs)
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", "AlvaRelDaemon", PipeDirection.Out);
+            pipe.Connect(timeoutMs);
+            using var writer = new StreamWriter(pipe);
+            writer.WriteLine(message);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
     }
 
     /// <summary>
