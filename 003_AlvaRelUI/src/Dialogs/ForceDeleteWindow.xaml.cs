@@ -184,10 +184,10 @@ public partial class ForceDeleteWindow : Window
                 };
 
                 var manager = new Core.Junk.JunkManager();
-                // Only High or stronger matches are cleaned automatically, because the user never
+                // Only Good or stronger matches are cleaned automatically, because the user never
                 // sees or picks these items here.
                 var junkResults = manager.ScanJunk(entry)
-                                         .Where(j => j.Confidence >= Core.Models.ConfidenceLevel.High)
+                                         .Where(j => j.Confidence >= Core.Models.ConfidenceLevel.Good)
                                          .ToList();
 
                 leftoverCount = Core.Junk.JunkManager.CleanJunk(junkResults, Core.Junk.JunkManager.BackupDirectory);

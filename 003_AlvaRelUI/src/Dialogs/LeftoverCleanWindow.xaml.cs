@@ -35,7 +35,7 @@ public partial class LeftoverCleanWindow : Window
             // Yalnızca kesin eşleşen artıkları otomatik seç
             foreach (var junk in _junkItems)
             {
-                junk.Selected = junk.Confidence == ConfidenceLevel.Exact;
+                junk.Selected = junk.Confidence == ConfidenceLevel.VeryGood;
             }
 
             dgJunk.ItemsSource = _junkItems;
@@ -73,7 +73,7 @@ public partial class LeftoverCleanWindow : Window
         bool check = chkSelectAll?.IsChecked == true;
         foreach (var item in _junkItems)
         {
-            if (item.Confidence > ConfidenceLevel.Low)
+            if (item.Confidence > ConfidenceLevel.Bad)
                 item.Selected = check;
         }
 
@@ -154,7 +154,7 @@ public partial class LeftoverCleanWindow : Window
     private async void BtnClean_Click(object sender, RoutedEventArgs e)
     {
         // Low-confidence items are filtered out again here whatever their checkbox state.
-        var toDelete = _junkItems.Where(x => x.Selected && x.Confidence > ConfidenceLevel.Low).ToList();
+        var toDelete = _junkItems.Where(x => x.Selected && x.Confidence > ConfidenceLevel.Bad).ToList();
         if (toDelete.Count == 0) return;
 
         var result = MessageBox.Show(
