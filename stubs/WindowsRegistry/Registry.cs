@@ -95,8 +95,6 @@ public sealed class RegistryKey : IDisposable
     /// <summary>Full key name, e.g. HKEY_CURRENT_USER\Software\X.</summary>
     public string Name => string.Join('\\', new[] { HiveName(_hive) }.Concat(_path));
 
-    public override string ToString() => Name;
-
     public static RegistryKey OpenBaseKey(RegistryHive hKey, RegistryView view)
     {
         HiveFolder(hKey); // validates the hive

@@ -45,6 +45,4 @@ public class ApplicationUninstallerEntry
     /// Install date as yyyy-MM-dd, or an empty string while the date is unknown.
     /// </summary>
     public string InstallDateDisplay => InstallDate == DateTime.MinValue ? string.Empty : InstallDate.ToString("yyyy-MM-dd");
-
-    public override string ToString() => DisplayName;
 }
