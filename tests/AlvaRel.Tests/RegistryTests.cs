@@ -66,6 +66,8 @@ public class RegistryTests
             "\"AppState\"\n{\n\t\"appid\"\t\t\"4242\"\n\t\"name\"\t\t\"Glorp Quest\"\n\t\"installdir\"\t\t\"Glorp Quest\"\n\t\"SizeOnDisk\"\t\t\"123456\"\n}");
         File.WriteAllText(Path.Combine(apps, "appmanifest_228980.acf"),
             "\"AppState\"\n{\n\t\"appid\"\t\t\"228980\"\n\t\"name\"\t\t\"Steamworks Common Redistributables\"\n}");
+        // The library file names the main folder in another form than the registry does.
+        File.WriteAllText(Path.Combine(apps, "libraryfolders.vdf"), "\"libraryfolders\"\n{\n\t\"0\"\n\t{\n\t\t\"path\"\t\t\"" + steam + "/\"\n\t}\n}");
         Seed(Registry.CurrentUser, @"Software\Valve\Steam", ("SteamPath", steam));
 
         var game = Assert.Single(new SteamFactory().GetUninstallerEntries());

@@ -1,6 +1,7 @@
 using AlvaRel.Core.Junk;
 using AlvaRel.Core.Models;
 using AlvaRel.Core.Services;
+using System.Reflection;
 
 namespace AlvaRel.Tests;
 
@@ -24,6 +25,8 @@ public class SafetyTests
     [InlineData(@"HKLM_32\Software\Microsoft", true)]
     [InlineData(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Run\Wubbel", false)]
     [InlineData(@"HKLM_32\Software\Wubbel", false)]
+    [InlineData(@"HKLM\SYSTEM\ControlSet001", true)]
+    [InlineData(@"HKLM\SOFTWARE\WOW6432Node\", true)]
     public void IsDangerousRegistryPath_BlocksListedKeysAndTopLevels(string path, bool expected)
     {
         Assert.Equal(expected, SafetyBlacklist.IsDangerousRegistryPath(path));
@@ -46,6 +49,12 @@ public class SafetyTests
         Assert.True(ExclusionManager.RemoveExclusion(kept));
         Assert.False(SafetyBlacklist.IsDangerousDirectory(kept));
         Assert.False(ExclusionManager.RemoveExclusion(kept));
+
+        // A file that cannot be read when first loaded is not overwritten by the next addition.
+        File.WriteAllText(ExclusionManager.ExclusionFilePath, "[ { \"Path\": ");
+        typeof(ExclusionManager).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        Assert.True(ExclusionManager.AddExclusion(kept));
+        Assert.Equal("[ { \"Path\": ", File.ReadAllText(ExclusionManager.ExclusionFilePath));
     }
 
     [Fact]

@@ -48,9 +48,9 @@ public class SteamFactory : IUninstallerFactory
                 foreach (Match match in matches)
                 {
                     var extraPath = match.Groups[1].Value.Replace("\\\\", "\\");
-                    // This duplicate check is case-sensitive, unlike the drive scan below, so the
-                    // same folder written in different case can appear twice.
-                    if (Directory.Exists(extraPath) && !libraryFolders.Contains(extraPath))
+                    // The registry may write the main folder with other slashes or case than the
+                    // file, so here and in the drive scan below full paths are compared ignoring case.
+                    if (Directory.Exists(extraPath) && !libraryFolders.Any(f => SameFolder(f, extraPath)))
                     {
                         libraryFolders.Add(extraPath);
                     }
@@ -67,7 +67,7 @@ public class SteamFactory : IUninstallerFactory
                     if (drive.IsReady)
                     {
                         var autoLib = Path.Combine(drive.RootDirectory.FullName, "SteamLibrary");
-                        if (Directory.Exists(autoLib) && !libraryFolders.Contains(autoLib, StringComparer.OrdinalIgnoreCase))
+                        if (Directory.Exists(autoLib) && !libraryFolders.Any(f => SameFolder(f, autoLib)))
                         {
                             libraryFolders.Add(autoLib);
                         }
@@ -115,9 +115,9 @@ public class SteamFactory : IUninstallerFactory
                             estimatedBytes = size;
                         }
 
-                        // installDir is never null here, so the appName fallback is unused; an
-                        // empty installDir yields the common folder itself.
-                        var installLocation = Path.Combine(steamApps, "common", installDir ?? appName);
+                        // An empty installDir falls back to the app name, so the common folder itself
+                        // is never taken as the game's location.
+                        var installLocation = Path.Combine(steamApps, "common", string.IsNullOrEmpty(installDir) ? appName : installDir);
                         var entry = new ApplicationUninstallerEntry
                         {
                             DisplayName = appName,
@@ -142,4 +142,7 @@ public class SteamFactory : IUninstallerFactory
 
         return results;
     }
+
+    private static bool SameFolder(string a, string b) =>
+        string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
 }

@@ -27,6 +27,7 @@ namespace AlvaRel.Core.Junk
         private static readonly HashSet<string> _exactExclusions = new(StringComparer.OrdinalIgnoreCase);
         private static readonly List<ExclusionItem> _items = new();
         private static bool _loaded = false;
+        private static bool _loadFailed = false;
 
         public static string ExclusionFilePath
         {
@@ -52,7 +53,7 @@ namespace AlvaRel.Core.Junk
 
         /// <summary>
         /// A missing or unreadable file leaves an empty list; entries with a blank Path are
-        /// dropped.
+        /// dropped. An existing file that cannot be read is never overwritten by Save.
         /// </summary>
         private static void LoadInternal()
         {
@@ -81,17 +82,19 @@ namespace AlvaRel.Core.Junk
                     }
                 }
             }
-            catch { }
+            catch { _loadFailed = true; }
         }
 
      /// <summary>
      /// Writes the whole list again; failures are ignored, so a change that could not be saved
-     /// lasts only for this run.
+     /// lasts only for this run. Nothing is written when the file could not be read at load,
+     /// so the exclusions saved in it are kept.
      /// </summary>
      public static void Save()
         {
             lock (_lock)
             {
+                if (_loadFailed) return;
                 try
                 {
         string path = ExclusionFilePath;

@@ -306,9 +306,13 @@ public static class SafetyBlacklist
 
         // A hive alone or a hive plus one segment has at most one backslash. For example,
         // "HKCU\Software" has one and is refused, while "HKCU\Software\Vendor" has two and is
-        // allowed.
+        // allowed. The direct children of HKLM\SYSTEM (the control sets, Setup, Select) and the
+        // 32-bit software root WOW6432Node are as vital, so with two backslashes they are refused too.
         if (backslashCount <= 1)
             return true; // Sadece hive'ın doğrudan kendisi
+        if (backslashCount == 2 && (normalized.StartsWith(@"HKLM\SYSTEM\", StringComparison.OrdinalIgnoreCase) ||
+            normalized.EndsWith(@"\WOW6432Node", StringComparison.OrdinalIgnoreCase)))
+            return true;
 
         // Geriye kalan her şey potansiyel silinir.
         return false;

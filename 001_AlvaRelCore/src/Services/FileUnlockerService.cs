@@ -354,7 +354,9 @@ public static class FileUnlockerService
                     results.Add(new ProcessLockInfo
                     {
                         ProcessId = pid,
-                        ProcessName = string.IsNullOrEmpty(appName) ? Path.GetFileNameWithoutExtension(exePath) : appName,
+                        // The exe name comes first, as in the process scan, so the explorer skip
+                        // checks see "explorer" rather than the friendly application name.
+                        ProcessName = string.IsNullOrEmpty(exePath) ? appName : Path.GetFileNameWithoutExtension(exePath),
                         ExecutablePath = exePath,
                         ServiceName = proc.strServiceShortName,
                         IsService = !string.IsNullOrEmpty(proc.strServiceShortName),
