@@ -91,16 +91,18 @@ namespace AlvaRel.Automatizer
                         if ((DateTime.Now - added).TotalMinutes > 5)
                         {
                             Console.WriteLine($"[Watchdog] PID {parentPid} zaman aşımına uğradı, sonlandırılıyor.");
-                            try { Process.GetProcessById(parentPid).Kill(); } catch { }
+                            try { using var timedOut = Process.GetProcessById(parentPid); timedOut.Kill(); } catch { }
                             MonitoredProcesses.TryRemove(parentPid, out _);
                             continue;
                         }
 
                         try
                         {
-                            var proc = Process.GetProcessById(parentPid);
+                            using var proc = Process.GetProcessById(parentPid);
                             if (proc.HasExited)
                             {
+                                // Kendini geçici klasöre kopyalayıp alt süreç olarak yeniden başlatan kaldırıcıların alt süreçleri izlenmeye devam eder
+                                foreach (int childPid in GetChildProcessIds(parentPid)) MonitoredProcesses.TryAdd(childPid, added);
                                 MonitoredProcesses.TryRemove(parentPid, out _);
                                 continue;
                             }
@@ -113,7 +115,7 @@ namespace AlvaRel.Automatizer
                             {
                                 try
                                 {
-                                    var childProc = Process.GetProcessById(childPid);
+                                    using var childProc = Process.GetProcessById(childPid);
                                     if (!childProc.HasExited)
                                     {
                                         AutomateProcessWindows(automation, childProc, stealth: false);
@@ -124,6 +126,7 @@ namespace AlvaRel.Automatizer
                         }
                         catch (ArgumentException)
                         {
+                            foreach (int childPid in GetChildProcessIds(parentPid)) MonitoredProcesses.TryAdd(childPid, added);
                             MonitoredProcesses.TryRemove(parentPid, out _);
                         }
                         catch (Exception ex)
@@ -186,7 +189,7 @@ namespace AlvaRel.Automatizer
                         }
                     }
                 }
-                catch { }
+                catch { Thread.Sleep(500); /* Boru oluşturulamadıysa (ör. başka bir daemon sahipse) döngü işlemciyi meşgul etmesin */ }
             }
         }
 
@@ -197,12 +200,14 @@ namespace AlvaRel.Automatizer
 
             try
             {
-                var proc = Process.GetProcessById(pid);
+                using var proc = Process.GetProcessById(pid);
                 while (!proc.HasExited)
                 {
                     AutomateProcessWindows(automation, proc, stealth);
                     Thread.Sleep(800);
                 }
+                // Kendini kopyalayıp alt süreç olarak yeniden başlatan kaldırıcıda izleme alt süreçlerle sürer
+                foreach (int childPid in GetChildProcessIds(pid)) MonitorProcess(childPid, stealth);
             }
             catch (Exception ex) { Console.WriteLine("İzleme tamamlandı: " + ex.Message); }
         }
@@ -242,7 +247,8 @@ namespace AlvaRel.Automatizer
                         string name = e.Name?.ToLowerInvariant() ?? "";
                         foreach (var bad in BadCheckboxTexts)
                         {
-                            if (name.Contains(bad))
+                            // Kelime başında eşleşir; "install" "uninstall" içindeki kaldırma seçeneklerini yakalamaz
+                            if (System.Text.RegularExpressions.Regex.IsMatch(name, @"\b" + System.Text.RegularExpressions.Regex.Escape(bad)))
                             {
                                 var cb = e.AsCheckBox();
                                 if (cb != null && cb.IsChecked == true)
