@@ -128,9 +128,9 @@ public partial class BackupRestoreWindow : Window
                 Verb = "runas"
             };
             using var p = Process.Start(psi);
-            // The wait is capped at 5000 ms. If reg.exe is still running, reading ExitCode throws
-            // and the catch reports an error even though the import may still finish.
-            p?.WaitForExit(5000);
+            // The wait lasts until reg.exe ends, so a large import is not reported as failed while it
+            // still runs.
+            p?.WaitForExit();
             // A null process or any non-zero exit code counts as a failed restore.
             if (p != null && p.ExitCode == 0)
             {

@@ -95,9 +95,9 @@ public partial class LeftoverCleanWindow : Window
     {
         if (_junkItems == null || txtCount == null || btnClean == null) return;
 
-        // The count includes ticked Low items, but BtnClean_Click drops them, so the button can be
-        // enabled while nothing gets cleaned.
-        int selected = _junkItems.Count(x => x.Selected);
+        // Ticked Low items are not counted, since BtnClean_Click never cleans them; so the button
+        // stays disabled when only those are ticked.
+        int selected = _junkItems.Count(x => x.Selected && x.Confidence > ConfidenceLevel.Bad);
         txtCount.Text = $"{selected} / {_junkItems.Count} öğe seçildi";
         btnClean.IsEnabled = selected > 0;
     }
@@ -153,7 +153,8 @@ public partial class LeftoverCleanWindow : Window
 
     private async void BtnClean_Click(object sender, RoutedEventArgs e)
     {
-        // Low-confidence items are filtered out again here whatever their checkbox state.
+        // Low-confidence items are the blacklisted ones, so like CleanJunk this skips them whatever
+        // their checkbox state; UpdateCount leaves them out of the count too.
         var toDelete = _junkItems.Where(x => x.Selected && x.Confidence > ConfidenceLevel.Bad).ToList();
         if (toDelete.Count == 0) return;
 
