@@ -203,6 +203,13 @@ Parametreler:
                 using var sw = new StreamWriter(filePath);
                 serializer.Serialize(sw, entries);
             }
+            else
+            {
+                // Any other format (e.g. a ".txt" file with no /F) has no writer, so it is reported as
+                // an error rather than as an export.
+                Console.WriteLine($"Hata: Desteklenmeyen biçim: {format}. json, xml veya csv kullanın (örn. /F=json).");
+                return 1;
+            }
 
             Console.ForegroundColor = ConsoleColor.Green;
             Console.WriteLine($"Başarıyla aktarıldı: {filePath} ({entries.Count} kayıt)");

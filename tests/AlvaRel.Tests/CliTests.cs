@@ -60,6 +60,10 @@ public class CliTests
 
         Assert.Equal(0, Sandbox.Run(Cli, "", "export", csv, "/F=xml").ExitCode);
         Assert.StartsWith("<?xml", File.ReadAllText(csv).TrimStart('\uFEFF'));
+
+        var txt = Path.Combine(Sandbox.Root, "out", "apps.txt");
+        Assert.Equal(1, Sandbox.Run(Cli, "", "export", txt).ExitCode);
+        Assert.False(File.Exists(txt));
     }
 
     [Fact]
