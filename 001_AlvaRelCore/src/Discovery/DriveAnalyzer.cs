@@ -19,6 +19,9 @@ public static class DriveAnalyzer
             foreach (var d in drives)
             {
                 if (!d.IsReady) continue;
+                long totalBytes, freeBytes;
+                // A drive removed mid-scan throws here; only that drive is left out.
+                try { totalBytes = d.TotalSize; freeBytes = d.AvailableFreeSpace; } catch { continue; }
 
                 var driveName = d.Name;
                 var driveLetter = driveName.TrimEnd('\\');
@@ -40,8 +43,8 @@ public static class DriveAnalyzer
                     Name = driveName,
                     DriveLetter = driveLetter,
                     VolumeLabel = label,
-                    TotalBytes = d.TotalSize,
-                    FreeBytes = d.AvailableFreeSpace,
+                    TotalBytes = totalBytes,
+                    FreeBytes = freeBytes,
                     DriveType = d.DriveType == DriveType.Fixed ? "Sabit Disk" : "Çıkarılabilir"
                 };
 

@@ -72,6 +72,7 @@ public class RegistryFactory : IUninstallerFactory
                     {
                         continue; // Ignore entries with no display name and no uninstall string
                     }
+                    if (string.IsNullOrWhiteSpace(displayName)) displayName = null;
 
                     // SystemComponent counts only as the DWORD value 1; a string "1" or any other
                     // type reads as false.

@@ -29,8 +29,8 @@ internal static class InfoCache
 
     private static readonly ConcurrentDictionary<string, InfoCacheEntry> _cache = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// Not synchronized, so parallel first calls may each load the file. Loading only overwrites
-    /// keys with the same values, so repeats produce the same contents.
+    /// Not synchronized, so parallel first calls may each load the file. Loading only adds keys
+    /// that are not there yet, so a late load never replaces an entry set meanwhile.
     /// </summary>
     private static bool _loaded = false;
     private static readonly object _saveLock = new();
@@ -50,7 +50,7 @@ internal static class InfoCache
                 if (dict != null)
                 {
                     foreach (var kvp in dict)
-                        _cache[kvp.Key] = kvp.Value;
+                        _cache.TryAdd(kvp.Key, kvp.Value);
                 }
             }
         }
@@ -107,7 +107,10 @@ public class InstallLocationGenerator : IMissingInfoAdder
             var exePath = ExtractExePath(entry.UninstallString);
             // ExtractExePath returns the raw string when no quote or ".exe" is found, so this
             // existence test is what filters out non-file commands.
-            if (File.Exists(exePath))
+            // A system tool under the Windows folder (rundll32, msiexec) tells nothing of the
+            // install folder.
+            var winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (File.Exists(exePath) && (winDir.Length == 0 || !exePath.StartsWith(winDir.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase)))
             {
                 entry.InstallLocation = Path.GetDirectoryName(exePath) ?? string.Empty;
                 entry.UninstallerFullFilename = exePath;

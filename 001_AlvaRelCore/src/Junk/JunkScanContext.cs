@@ -98,6 +98,9 @@ catch { }
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Windows\Recent")
       };
 
+      // Programs lies inside Start Menu and Startup inside Programs, so a shortcut reached from
+      // several roots is listed once.
+      var seenShortcuts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       foreach (string sp in searchPaths)
  {
                     if (Directory.Exists(sp))
@@ -110,7 +113,7 @@ catch { }
   string ext = Path.GetExtension(file).ToLowerInvariant();
              if (ext == ".lnk" || ext == ".url")
          {
-  context.ShortcutFiles.Add(file);
+  if (seenShortcuts.Add(file)) context.ShortcutFiles.Add(file);
        }
    }
         }

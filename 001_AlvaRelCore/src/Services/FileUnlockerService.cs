@@ -655,6 +655,13 @@ public static class FileUnlockerService
             }
             else if (Directory.Exists(path))
             {
+                // İzin mülkiyetini al (Takeown / ICACLS komutları)
+                // Ownership and access come first, so the attribute reset below also reaches files
+                // whose owner denied attribute writes.
+                RunCommandSilent("takeown.exe", "/f", path, "/r", "/d", "y");
+                // *S-1-5-32-544 is the Administrators group by SID, whatever its localized name.
+                RunCommandSilent("icacls.exe", path, "/grant", "*S-1-5-32-544:F", "/t", "/c", "/q");
+
                 var dirInfo = new DirectoryInfo(path);
                 dirInfo.Attributes = FileAttributes.Normal;
                 // Attributes are reset one entry at a time, so a single failure does not stop the
@@ -663,10 +670,6 @@ public static class FileUnlockerService
                 {
                     try { file.Attributes = FileAttributes.Normal; } catch { }
                 }
-                
-                // İzin mülkiyetini al (Takeown / ICACLS komutları)
-                RunCommandSilent("takeown.exe", "/f", path, "/r", "/d", "y");
-                RunCommandSilent("icacls.exe", path, "/grant", "administrators:F", "/t", "/c", "/q");
             }
         }
         catch { }
@@ -721,8 +724,9 @@ public static class FileUnlockerService
             }
             using Process p = Process.Start(psi);
             if (p == null) return string.Empty;
-            // stdout is read fully before waiting, to avoid a deadlock on a full pipe. stderr is
-            // redirected but never read, so heavy error output could block the child.
+            // stderr is drained in the background and stdout read fully before waiting, so a full
+            // pipe on either stream cannot block the child.
+            _ = p.StandardError.ReadToEndAsync();
             string output = p.StandardOutput.ReadToEnd();
             // After 3 seconds whatever output has been read is returned, and the child may still
             // be running.
