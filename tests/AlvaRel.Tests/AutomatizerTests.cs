@@ -12,7 +12,7 @@ namespace AlvaRel.Tests;
 /// </summary>
 public class AutomatizerTests
 {
-    private const string Automatizer = "002_AlvaRelAutomatizer/AlvaRel.Automatizer";
+    private const string Automatizer = "AlvaRel.Automatizer/AlvaRel.Automatizer";
 
     /// <summary>
     /// Writes the wizard script; when it ends it leaves its window's last state in result.json.

@@ -9,7 +9,7 @@ namespace AlvaRel.Tests;
 /// </summary>
 public class CliTests
 {
-    private const string Cli = "004_AlvaRelCLI/AlvaRel.CLI";
+    private const string Cli = "AlvaRel.CLI/AlvaRel.CLI";
 
     /// <summary>
     /// Installs a fake app: a folder with an unins000.exe script that removes the folder and its

@@ -48,7 +48,7 @@ internal static class Sandbox
     }
 
     /// <summary>
-    /// Runs a built program of the solution (e.g. "004_AlvaRelCLI/AlvaRel.CLI") from its own
+    /// Runs a built program of the solution (e.g. "AlvaRel.CLI/AlvaRel.CLI") from its own
     /// output folder with the sandbox environment, and returns its exit code and output.
     /// </summary>
     public static (int ExitCode, string Output) Run(string project, string stdin, params string[] args)
