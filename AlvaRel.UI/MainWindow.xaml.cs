@@ -332,7 +332,7 @@ namespace AlvaRel.UI
                 {
                     // Dates in the first year after DateTime.MinValue count as unset, so an entry
                     // with no install date is not treated as old.
-                    bool lastSeenOld = app.InstallDate > DateTime.MinValue.AddYears(1) && app.InstallDate < ninetyDaysAgo;
+                    bool installDateOld = app.InstallDate > DateTime.MinValue.AddYears(1) && app.InstallDate < ninetyDaysAgo;
                     bool directoryOld = false;
 
                     // The folder's last write time is a second signal; with a bad date, an app
@@ -347,7 +347,7 @@ namespace AlvaRel.UI
                     }
 
                     // Old means either signal passes.
-                    if (!lastSeenOld && !directoryOld)
+                    if (!installDateOld && !directoryOld)
                         return false;
                 }
 
@@ -695,12 +695,12 @@ namespace AlvaRel.UI
                     string regPath = targets[0].RegistryPath!;
                     // HKLM_32 must be replaced before HKLM, or it would turn into
                     // HKEY_LOCAL_MACHINE_32.
-                    string prefix = regPath.Replace("HKLM_32", "HKEY_LOCAL_MACHINE").Replace("HKLM", "HKEY_LOCAL_MACHINE").Replace("HKCU", "HKEY_CURRENT_USER");
+                    string regeditPath = regPath.Replace("HKLM_32", "HKEY_LOCAL_MACHINE").Replace("HKLM", "HKEY_LOCAL_MACHINE").Replace("HKCU", "HKEY_CURRENT_USER");
                     // Regedit opens at the path stored in its LastKey value, so writing it before
                     // launch makes regedit jump to the app's key. Regedit starts even when this
                     // fails.
                     using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Applets\Regedit");
-                    key?.SetValue("LastKey", "Computer\\" + prefix);
+                    key?.SetValue("LastKey", "Computer\\" + regeditPath);
                 }
                 catch { }
             }

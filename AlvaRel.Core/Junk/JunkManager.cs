@@ -59,7 +59,7 @@ namespace AlvaRel.Core.Junk
             // Each sub-scanner appends to the same list and may add the same path more than once;
             // duplicates are only removed in ScanMultiple, not here.
             ScanInstallLocation(entry, results);
-            ScanCommonDriveJunk(cleanName, cleanPub, tokens, results);
+            ScanAppDataFolders(cleanName, cleanPub, tokens, results);
             ScanUserProfileDotFolders(tokens, results);
             ScanCommonFilesAndTemp(cleanPub, tokens, results);
             ScanAllDrivesForAppAndEmptyParent(entry, cleanPub, tokens, results);
@@ -275,7 +275,7 @@ namespace AlvaRel.Core.Junk
             });
         }
 
-        private void ScanCommonDriveJunk(string cleanName, string cleanPub, List<string> tokens, List<IJunkResult> results)
+        private void ScanAppDataFolders(string cleanName, string cleanPub, List<string> tokens, List<IJunkResult> results)
         {
             // With no tokens there is nothing to match against, so no roots are listed.
             if (tokens.Count == 0) return;
@@ -710,7 +710,7 @@ namespace AlvaRel.Core.Junk
 
             // A trailing separator is appended so "C:\Apps\Foo" does not match a service under
             // "C:\Apps\FooBar".
-            string insLower = Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            string installPrefix = Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
 
             foreach (var (svcName, imagePath, dname) in context.Services)
             {
@@ -729,7 +729,7 @@ namespace AlvaRel.Core.Junk
 
                 // A service is attributed to the program only when its executable lies under the
                 // install folder; service names are never matched by token.
-                if (cleaned.StartsWith(insLower, StringComparison.OrdinalIgnoreCase))
+                if (cleaned.StartsWith(installPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     results.Add(new GenericJunkResult
                     {
@@ -792,9 +792,9 @@ namespace AlvaRel.Core.Junk
         {
             // An empty string means no install folder is known and disables the content match
             // below.
-            string insLower = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            string installPrefix = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
 
-            foreach (var (relativeTaskPath, taskFile, contentLower) in context.ScheduledTasks)
+            foreach (var (relativeTaskPath, taskFile, taskContent) in context.ScheduledTasks)
             {
                 string fileName = Path.GetFileName(taskFile).ToLowerInvariant();
                 bool isMatch = false;
@@ -803,7 +803,7 @@ namespace AlvaRel.Core.Junk
                 // Task content is compared against the install folder with a trailing separator;
                 // content is searched anywhere, so any command or argument referencing the folder
                 // counts.
-                if (!string.IsNullOrEmpty(insLower) && contentLower.IndexOf(insLower, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (!string.IsNullOrEmpty(installPrefix) && taskContent.IndexOf(installPrefix, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     isMatch = true;
                     why = "Görev eylemi kaldırılan uygulamanın kurulum klasöründeki dosyayı çalıştırıyor";
@@ -853,7 +853,7 @@ namespace AlvaRel.Core.Junk
 
         private void ScanAppPaths(ApplicationUninstallerEntry entry, List<string> tokens, List<IJunkResult> results)
         {
-            string insLower = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            string installPrefix = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
 
             var paths = new[]
             {
@@ -882,7 +882,7 @@ namespace AlvaRel.Core.Junk
                             // A match through the default value (the executable path) requires the
                             // value to start with the install folder; otherwise the App Paths
                             // subkey name, usually an exe name, is tested by word boundary.
-                            if (!string.IsNullOrEmpty(val) && !string.IsNullOrEmpty(insLower) && val.StartsWith(insLower, StringComparison.OrdinalIgnoreCase))
+                            if (!string.IsNullOrEmpty(val) && !string.IsNullOrEmpty(installPrefix) && val.StartsWith(installPrefix, StringComparison.OrdinalIgnoreCase))
                                 match = true;
                             else if (tokens.Any(t => IsWordOrExactMatch(appNameLower, t)))
                                 match = true;
@@ -911,7 +911,7 @@ namespace AlvaRel.Core.Junk
 
         private void ScanStartupRunKeys(ApplicationUninstallerEntry entry, List<string> tokens, List<IJunkResult> results)
         {
-            string insLower = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            string installPrefix = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
 
             var paths = new[]
             {
@@ -944,7 +944,7 @@ namespace AlvaRel.Core.Junk
 
                         // Run values hold command lines, so the install folder may appear anywhere
                         // in the value, not only at the start.
-                        if (!string.IsNullOrEmpty(insLower) && valLower.Contains(insLower.ToLowerInvariant()))
+                        if (!string.IsNullOrEmpty(installPrefix) && valLower.Contains(installPrefix.ToLowerInvariant()))
                             match = true;
                         else if (tokens.Any(t => IsWordOrExactMatch(valName.ToLowerInvariant(), t)))
                             match = true;
@@ -970,7 +970,7 @@ namespace AlvaRel.Core.Junk
 
         private void ScanShellExtensionsAndCom(ApplicationUninstallerEntry entry, List<string> tokens, List<IJunkResult> results)
         {
-            string insLower = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            string installPrefix = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
 
             // 1. Shell Context Menu Handlers
             var shellHandlers = new[]
@@ -1012,7 +1012,7 @@ namespace AlvaRel.Core.Junk
             }
 
             // 2. COM CLSID referansları
-            if (!string.IsNullOrEmpty(insLower))
+            if (!string.IsNullOrEmpty(installPrefix))
             {
                 try
                 {
@@ -1034,7 +1034,7 @@ namespace AlvaRel.Core.Junk
                                     if (sKey == null) continue;
 
                                     string defVal = sKey.GetValue(null)?.ToString();
-                                    if (!string.IsNullOrEmpty(defVal) && defVal.StartsWith(insLower, StringComparison.OrdinalIgnoreCase))
+                                    if (!string.IsNullOrEmpty(defVal) && defVal.StartsWith(installPrefix, StringComparison.OrdinalIgnoreCase))
                                     {
                                         results.Add(new RegistryJunkResult
                                         {
@@ -1061,8 +1061,8 @@ namespace AlvaRel.Core.Junk
 
         private void ScanMuiCache(ApplicationUninstallerEntry entry, List<IJunkResult> results)
         {
-            string insLower = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrEmpty(insLower)) return;
+            string installPrefix = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            if (string.IsNullOrEmpty(installPrefix)) return;
 
             // Both key paths are opened under HKCU; a missing key is skipped.
             var muiKeys = new[]
@@ -1082,7 +1082,7 @@ namespace AlvaRel.Core.Junk
                     {
                         // MuiCache value names are full executable paths, so a prefix match on the
                         // install folder identifies entries of the program.
-                        if (name.StartsWith(insLower, StringComparison.OrdinalIgnoreCase))
+                        if (name.StartsWith(installPrefix, StringComparison.OrdinalIgnoreCase))
                         {
                             results.Add(new RegistryJunkResult
                             {
@@ -1102,8 +1102,8 @@ namespace AlvaRel.Core.Junk
 
         private void ScanAppCompatFlags(ApplicationUninstallerEntry entry, List<IJunkResult> results)
         {
-            string insLower = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrEmpty(insLower)) return;
+            string installPrefix = string.IsNullOrWhiteSpace(entry.InstallLocation) ? "" : Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            if (string.IsNullOrEmpty(installPrefix)) return;
 
             var layerKeys = new[]
             {
@@ -1125,7 +1125,7 @@ namespace AlvaRel.Core.Junk
                     {
                         // AppCompat layer and store value names are full executable paths, matched
                         // by install-folder prefix only.
-                        if (name.StartsWith(insLower, StringComparison.OrdinalIgnoreCase))
+                        if (name.StartsWith(installPrefix, StringComparison.OrdinalIgnoreCase))
                         {
                             results.Add(new RegistryJunkResult
                             {
@@ -1152,14 +1152,14 @@ namespace AlvaRel.Core.Junk
                 using RegistryKey fKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules", true);
                 if (fKey == null) return;
 
-                string insLower = Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
+                string installPrefix = Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
                 string[] names = fKey.GetValueNames();
                 foreach (var name in names)
                 {
                     string valStr = fKey.GetValue(name)?.ToString();
                     // Rule data is one delimited string; a rule matches if the install folder
                     // appears anywhere in it, for example in its App= field.
-                    if (!string.IsNullOrWhiteSpace(valStr) && valStr.IndexOf(insLower, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (!string.IsNullOrWhiteSpace(valStr) && valStr.IndexOf(installPrefix, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         results.Add(new RegistryJunkResult
                         {
