@@ -644,8 +644,7 @@ namespace AlvaRel.Core.Junk
                 // (missing or not readable) is skipped.
                 using (baseKey)
                 {
-                    string[] subKeys = baseKey.GetSubKeyNames();
-                    foreach (var key in subKeys)
+                    foreach (var key in baseKey.GetSubKeyNames())
                     {
                         string fullPath = root + @"\" + key;
                         if (SafetyBlacklist.IsDangerousRegistryPath(fullPath)) continue;
@@ -677,8 +676,7 @@ namespace AlvaRel.Core.Junk
                                     using var pubKey = baseKey.OpenSubKey(key);
                                     if (pubKey != null)
                                     {
-                                        string[] subSubKeys = pubKey.GetSubKeyNames();
-                                        foreach (var appSub in subSubKeys)
+                                        foreach (var appSub in pubKey.GetSubKeyNames())
                                         {
                                             string appSubLower = appSub.ToLowerInvariant();
                                             if (tokens.Any(t => IsWordOrExactMatch(appSubLower, t) || Sift4.GetSimilarityNormalized(appSubLower, t, 5) >= 0.80))
@@ -739,7 +737,7 @@ namespace AlvaRel.Core.Junk
                         Confidence = ConfidenceLevel.VeryGood,
                         Reason = $"Uygulamaya ait arka plan Windows Hizmeti ({dname}) [{cleaned}]",
                         Selected = true,
-                        CustomAction = new Func<bool>(() =>
+                        CustomAction = () =>
                         {
                             try
                             {
@@ -782,7 +780,7 @@ namespace AlvaRel.Core.Junk
                                 return true;
                             }
                             catch { return false; }
-                        })
+                        }
                     });
                 }
             }
@@ -825,7 +823,7 @@ namespace AlvaRel.Core.Junk
                         Confidence = ConfidenceLevel.VeryGood,
                         Reason = $"Windows Görev Zamanlayıcı (Scheduled Task) kalıntısı - {why}",
                         Selected = true,
-                        CustomAction = new Func<bool>(() =>
+                        CustomAction = () =>
                         {
                             try
                             {
@@ -845,7 +843,7 @@ namespace AlvaRel.Core.Junk
                                 return true;
                             }
                             catch { return false; }
-                        })
+                        }
                     });
                 }
             }
@@ -867,8 +865,7 @@ namespace AlvaRel.Core.Junk
                 if (key == null) continue;
                 using (key)
                 {
-                    string[] subKeys = key.GetSubKeyNames();
-                    foreach (var appName in subKeys)
+                    foreach (var appName in key.GetSubKeyNames())
                     {
                         try
                         {
@@ -933,8 +930,7 @@ namespace AlvaRel.Core.Junk
                     using RegistryKey key = hive.OpenSubKey(subKeyPath);
                     if (key == null) continue;
 
-                    string[] names = key.GetValueNames();
-                    foreach (var valName in names)
+                    foreach (var valName in key.GetValueNames())
                     {
                         string value = key.GetValue(valName)?.ToString();
                         if (string.IsNullOrEmpty(value)) continue;
@@ -988,8 +984,7 @@ namespace AlvaRel.Core.Junk
                 {
                     using RegistryKey hKey = Registry.ClassesRoot.OpenSubKey(hPath);
                     if (hKey == null) continue;
-                    string[] names = hKey.GetSubKeyNames();
-                    foreach (var hName in names)
+                    foreach (var hName in hKey.GetSubKeyNames())
                     {
                         string hLower = hName.ToLowerInvariant();
                         // Handler subkey names are matched by token only. Handlers that refer to
@@ -1019,8 +1014,7 @@ namespace AlvaRel.Core.Junk
                     using RegistryKey classesRoot = Registry.ClassesRoot.OpenSubKey("CLSID");
                     if (classesRoot != null)
                     {
-                        string[] clsIds = classesRoot.GetSubKeyNames();
-                        foreach (var cGuid in clsIds)
+                        foreach (var cGuid in classesRoot.GetSubKeyNames())
                         {
                             try
                             {
@@ -1077,8 +1071,7 @@ namespace AlvaRel.Core.Junk
                 {
                     using RegistryKey key = Registry.CurrentUser.OpenSubKey(subPath);
                     if (key == null) continue;
-                    string[] names = key.GetValueNames();
-                    foreach (var name in names)
+                    foreach (var name in key.GetValueNames())
                     {
                         // MuiCache value names are full executable paths, so a prefix match on the
                         // install folder identifies entries of the program.
@@ -1120,8 +1113,7 @@ namespace AlvaRel.Core.Junk
                     using RegistryKey key = hive.OpenSubKey(sub);
                     if (key == null) continue;
 
-                    string[] names = key.GetValueNames();
-                    foreach (var name in names)
+                    foreach (var name in key.GetValueNames())
                     {
                         // AppCompat layer and store value names are full executable paths, matched
                         // by install-folder prefix only.
@@ -1153,8 +1145,7 @@ namespace AlvaRel.Core.Junk
                 if (fKey == null) return;
 
                 string installPrefix = Path.GetFullPath(entry.InstallLocation).TrimEnd('\\') + Path.DirectorySeparatorChar;
-                string[] names = fKey.GetValueNames();
-                foreach (var name in names)
+                foreach (var name in fKey.GetValueNames())
                 {
                     string valStr = fKey.GetValue(name)?.ToString();
                     // Rule data is one delimited string; a rule matches if the install folder
@@ -1249,14 +1240,12 @@ namespace AlvaRel.Core.Junk
                 using RegistryKey baseKey = Registry.CurrentUser.OpenSubKey(guidBase);
                 if (baseKey == null) return;
 
-                string[] guids = baseKey.GetSubKeyNames();
-                foreach (var g in guids)
+                foreach (var g in baseKey.GetSubKeyNames())
                 {
                     using RegistryKey countKey = baseKey.OpenSubKey(g + @"\Count", true);
                     if (countKey == null) continue;
 
-                    string[] names = countKey.GetValueNames();
-                    foreach (var name in names)
+                    foreach (var name in countKey.GetValueNames())
                     {
                         // UserAssist value names are stored rotated, so they are decoded before
                         // matching; the raw rotated name is kept as ValueName because that is the
@@ -1312,8 +1301,7 @@ namespace AlvaRel.Core.Junk
                 using RegistryKey root = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products");
                 if (root != null)
                 {
-                    string[] prodKeys = root.GetSubKeyNames();
-                    foreach (var pk in prodKeys)
+                    foreach (var pk in root.GetSubKeyNames())
                     {
                         try
                         {
@@ -1421,7 +1409,7 @@ namespace AlvaRel.Core.Junk
             char[] array = input.ToCharArray();
             for (int i = 0; i < array.Length; i++)
             {
-                int number = (int)array[i];
+                int number = array[i];
                 // Only ASCII letters are rotated; 'a'..'m' (97..109) move up 13 and 'n'..'z'
                 // (110..122) move down 13, so applying Rot13 twice returns the input. Example:
                 // "P:\" becomes "C:\" because 'P' (80) is above 77 and drops to 'C' (67).

@@ -197,8 +197,7 @@ public static class FileUnlockerService
         // 1. Tüm çalışan süreçleri listele, yürütülebilir yolunda hedef klasör geçenleri bul
         try
         {
-            Process[] allProcesses = Process.GetProcesses();
-            foreach (Process p in allProcesses)
+            foreach (Process p in Process.GetProcesses())
             {
                 try
                 {
@@ -443,8 +442,7 @@ public static class FileUnlockerService
             string res = RunCommandSilent("sc.exe", "queryex", serviceName);
             // Output is split on line feeds only, so a trailing carriage return stays and Trim
             // removes it before parsing.
-            string[] lines = res.Split('\n');
-            foreach (var line in lines)
+            foreach (var line in res.Split('\n'))
             {
                 // Finds the "PID : n" line of sc queryex output; the first line that contains
                 // "PID" and parses as a number is taken.

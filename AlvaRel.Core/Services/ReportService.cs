@@ -28,8 +28,8 @@ public static class ReportService
     /// Kaldırılan uygulamalar ve temizlenen bulgulardan zengin görsel bir HTML raporu oluşturur.
     /// </summary>
     public static string GenerateHtmlReport(
-        System.Collections.Generic.IEnumerable<ApplicationUninstallerEntry> uninstalledApps,
-        System.Collections.Generic.IEnumerable<AlvaRel.Core.Models.IJunkResult> cleanedJunks,
+        IEnumerable<ApplicationUninstallerEntry> uninstalledApps,
+        IEnumerable<IJunkResult> cleanedJunks,
         string backupFolder)
     {
         try
@@ -81,7 +81,7 @@ public static class ReportService
             sb.AppendLine("</table>");
 
             // Temizlenen Artıklar
-            var junksList = System.Linq.Enumerable.ToList(cleanedJunks);
+            var junksList = cleanedJunks.ToList();
             sb.AppendLine($"<h3 style=\"margin-top: 30px;\">🧹 Temizlenen Kalıntılar ve Artıklar ({junksList.Count} Öğe)</h3>");
             if (junksList.Count > 0)
             {
